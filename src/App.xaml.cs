@@ -1,0 +1,7 @@
+using System.Windows;
+
+namespace PribeRo.Installer;
+
+public partial class App : Application
+{
+}
