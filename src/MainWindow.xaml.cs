@@ -65,14 +65,14 @@ public partial class MainWindow : Window
         return new System.Windows.Media.Imaging.BitmapImage(new Uri(fullPath, UriKind.Absolute));
     }
 
-    private static string GetToolPath(string relativePath)
+    private static string GetBundledFilePath(string relativePath)
     {
         return Path.Combine(AppContext.BaseDirectory, relativePath);
     }
 
     private void StartLoopingVideo(System.Windows.Controls.MediaElement mediaElement, string relativePath)
     {
-        var fullPath = GetToolPath(relativePath);
+        var fullPath = GetBundledFilePath(relativePath);
         if (!File.Exists(fullPath))
         {
             AppendLog($"Video asset missing: {fullPath}");
@@ -299,7 +299,7 @@ public partial class MainWindow : Window
 
     private async Task ExtractArchiveAsync(string archivePath, string installPath, string phaseLabel)
     {
-        var sevenZipPath = GetToolPath(@"Tools\7z.exe");
+        var sevenZipPath = GetBundledFilePath(@"Tools\7z.exe");
         if (!File.Exists(sevenZipPath))
         {
             throw new FileNotFoundException("Bundled 7z.exe was not found.", sevenZipPath);
