@@ -336,7 +336,7 @@ public partial class MainWindow : Window
                 return;
             }
 
-            TryHandleSevenZipOutput(args.Data, phaseLabel);
+            HandleSevenZipOutput(args.Data, phaseLabel);
         };
 
         process.ErrorDataReceived += (_, args) =>
@@ -365,7 +365,7 @@ public partial class MainWindow : Window
         UpdateProgress(100, $"{phaseLabel} complete");
     }
 
-    private void TryHandleSevenZipOutput(string line, string phaseLabel)
+    private void HandleSevenZipOutput(string line, string phaseLabel)
     {
         var match = PercentRegex.Match(line);
         if (match.Success && int.TryParse(match.Groups[1].Value, out var percent))
