@@ -102,7 +102,7 @@ public partial class MainWindow : Window
         BottomVideo.Play();
     }
 
-    private void Video_OnMediaFailed(object? sender, System.Windows.ExceptionRoutedEventArgs e)
+    private void Video_OnMediaFailed(object? sender, ExceptionRoutedEventArgs e)
     {
         AppendLog($"Video playback failed: {e.ErrorException.Message}");
     }
